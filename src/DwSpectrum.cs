@@ -290,6 +290,7 @@ namespace DevDwSpectrum
         public void DeviceDisconnect()
         {
             if (agent != null) agent.closeSpectrumInfo();
+            m_bIsConnected = false;
         }
 
         #endregion
@@ -434,7 +435,7 @@ namespace DevDwSpectrum
             // Time 0 means live. Only live mode may open several cameras from CameraNumbers;
             // playback always opens the single CameraNumber. Channel numbers are 1-based.
             m_nOpenChannels = (time == 0 && cameraNumbers != null && cameraNumbers.Length > 0) ? cameraNumbers : new int[] { cameraNumber };
-            Enumerable.Distinct(m_nOpenChannels);
+            m_nOpenChannels = m_nOpenChannels.Distinct().ToArray();
             Array.Sort(m_nOpenChannels);
 
             // After sorting, the first element is the smallest, so this one check rejects a list
@@ -547,7 +548,7 @@ namespace DevDwSpectrum
             // Uses the same channel choice as live start, so the renderer lays out the same set of
             // channels that were opened.
             int[] chanarray = cameraNumbers == null || cameraNumbers.Length == 0 ? new int[] { cameraNumber } : cameraNumbers;
-            Enumerable.Distinct(chanarray);
+            chanarray = chanarray.Distinct().ToArray();
             Array.Sort(chanarray);
             screenRenderer.Draw(rgb24Data, width, height, channel, chanarray);
         }

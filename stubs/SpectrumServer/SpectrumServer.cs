@@ -14,7 +14,7 @@ using System.Threading;
 
 namespace SpectrumServer
 {
-    public class SpectrumServer
+    public class Server
     {
         class Camera
         {
@@ -33,7 +33,7 @@ namespace SpectrumServer
         /// A server on the loopback port given (0 takes a free one) with cameras written
         /// NAME:PICTURE:audio|-[:PRESET,PRESET...].
         /// </summary>
-        public SpectrumServer(int port, string user, string password, IEnumerable<string> cameras, TextWriter log)
+        public Server(int port, string user, string password, IEnumerable<string> cameras, TextWriter log)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
@@ -239,7 +239,7 @@ namespace SpectrumServer
                 Console.Error.WriteLine("usage: SpectrumServer.exe PORT USER PASSWORD NAME:PICTURE:audio|-[:PRESET,...] ...");
                 return;
             }
-            var server = new SpectrumServer(int.Parse(args[0]), args[1], args[2], args.Skip(3), Console.Out);
+            var server = new Server(int.Parse(args[0]), args[1], args[2], args.Skip(3), Console.Out);
             server.Start();
             Console.WriteLine("Spectrum server stand-in on 127.0.0.1:" + server.Port);
             Thread.Sleep(Timeout.Infinite);

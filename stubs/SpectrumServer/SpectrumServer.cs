@@ -119,8 +119,11 @@ namespace SpectrumServer
                     }
                 }
             }
-            catch (IOException) { }
-            catch (ObjectDisposedException) { }
+            catch (Exception ex)
+            {
+                // A client that goes away ends its stream; anything else is told.
+                if (!(ex is IOException || ex is ObjectDisposedException)) log.WriteLine("error: " + ex.Message);
+            }
             finally
             {
                 lock (clients) clients.Remove(client);

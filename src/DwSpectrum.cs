@@ -87,7 +87,7 @@ namespace DevDwSpectrum
         /// <summary>
         /// Shared by all instances in the process. It maps each instance's UUID to the instance so
         /// static callbacks can find their target. Entries are added in InitializeResources and
-        /// removed nowhere in this class.
+        /// removed in DestroyResources.
         /// </summary>
         public static Dictionary<string, DwSpectrum> m_hHandler = null;
 
@@ -148,6 +148,15 @@ namespace DevDwSpectrum
 
 
         /// <summary>
+        /// Disconnect and free the adaptor when the host disposes the control.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) DestroyResources();
+            base.Dispose(disposing);
+        }
+
+        /// <summary>
         /// Create SDK Manager instance.
         /// </summary>
         private void InitializeResources()
@@ -187,7 +196,9 @@ namespace DevDwSpectrum
             if (m_pAdaptorAgency != IntPtr.Zero)
             {
                 destroyAdaptor(m_pAdaptorAgency);
+                m_pAdaptorAgency = IntPtr.Zero;
             }
+            m_hHandler.Remove(m_sUuid);
         }
         #endregion
         #region Private functions
@@ -289,7 +300,11 @@ namespace DevDwSpectrum
         /// </summary>
         public void DeviceDisconnect()
         {
-            if (agent != null) agent.closeSpectrumInfo();
+            if (agent != null)
+            {
+                CameraStop();
+                agent.closeSpectrumInfo();
+            }
             m_bIsConnected = false;
         }
 
@@ -769,6 +784,7 @@ namespace DevDwSpectrum
                 // buffer therefore holds 64 ms, and 20 buffers hold about 1.28 s.
                 Int32 m_SampleRate = 16000;
                 Int16 m_BitsPerSample = 16;
+                if (audioRx != null) audioRx.Stop();
                 audioRx = null;
                 if (WaveAudio.WaveOutDevices > 0)
                 {
@@ -812,6 +828,9 @@ namespace DevDwSpectrum
 
             try
             {
+                if (audioRx != null) audioRx.Stop();
+                audioRx = null;
+
                 // Nothing to disable when no video is open or no audio channel has been selected.
                 // A value of -1 means audio is off.
                 if (m_nOpenChannels == null || m_nAudioChannel < 0)
@@ -820,9 +839,10 @@ namespace DevDwSpectrum
                     return;
                 }
 
-                string id = agent.Info.addInterface(m_nAudioChannel);
+                string id = agent.Info.interfaceIdWithChannel(m_nAudioChannel);
 
-                DwSpectrum.setAudioEnabled(m_pAdaptorAgency, id, false);
+                // The camera's stream may already be closed, leaving nothing to disable.
+                if (id != null) DwSpectrum.setAudioEnabled(m_pAdaptorAgency, id, false);
                 Trace.WriteLine("Stop audio. CH:" + (m_nAudioChannel + 1));
 
                 m_nAudioChannel = -1;
@@ -946,7 +966,10 @@ namespace DevDwSpectrum
                     // Calculate number of bytes for I420
                     int rawLen = (int)(width * height * (1.5));
                     if (videoFrame.Length == 0 || videoFrame.Length < rawLen)
+                    {
                         Trace.WriteLine("Invalid YUV frame length.");
+                        return;
+                    }
 
                     CameraDataReceived.Invoke(this, new DeviceDataEventArgs(videoFrame, DeviceDataFormat.DEVICE_DATA_FORMAT_YUV420, channel, 0, rawLen, width, height));
                 }

@@ -317,13 +317,13 @@ namespace DevDwSpectrum
                     vp = origData[v1ptr++];
                     // Each chroma pair covers a 2x2 block: two pixels on row j via y1ptr and two
                     // on row j+1 via y2ptr.
-                    rTmp = this.crv_tab[up];
-                    gTmp = this.cgu_tab[vp];
-                    bTmp = this.cgv_tab[up];
-                    rl = this.cbu_tab[vp];
+                    rTmp = this.crv_tab[vp];
+                    gTmp = this.cgu_tab[up];
+                    bTmp = this.cgv_tab[vp];
+                    rl = this.cbu_tab[up];
                     bl = tab_76309[origData[y1ptr++]];
 
-                    r = bl + rTmp;  //bl + crv_tab[up]
+                    r = bl + rTmp;  //bl + crv_tab[vp]
                     g = bl - gTmp - bTmp;
                     b = bl + rl;
                     // The shifted value may be negative or above 255; the 384 offset keeps it

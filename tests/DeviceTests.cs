@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -77,9 +78,14 @@ namespace DevDwSpectrum.Tests
             Connect();
             Assert.True(control.agent.IsConnected);
             Assert.Equal(2, control.agent.Info.CameraList.Count);
+            control.CameraStartLive();
+            WaitFor(() => images > 0);
             control.DeviceDisconnect();
+            int stopped = images;
             Assert.False(control.agent.IsConnected);
             Assert.Throws<PTZException>(() => control.TelemetryMoveStop());
+            Thread.Sleep(600);
+            Assert.Equal(stopped, images);
 
             Assert.Throws<ConnectionException>(() => Connect("wrong"));
             var free = new TcpListener(IPAddress.Loopback, 0);
@@ -90,6 +96,10 @@ namespace DevDwSpectrum.Tests
 
             control.Server = new ServerDetails { Port = 0 };
             Assert.Equal(7001, control.Server.Port);
+
+            var discarded = new DwSpectrum();
+            discarded.Dispose();
+            Assert.DoesNotContain(discarded, DwSpectrum.m_hHandler.Values);
         }
 
         [Fact]
@@ -229,10 +239,20 @@ namespace DevDwSpectrum.Tests
             control.AudioNumber = 1;
             control.AudioReceiveOn();
             WaitFor(() => chunks > 2);
+            var traced = new StringWriter();
+            var listener = new TextWriterTraceListener(traced);
+            Trace.Listeners.Add(listener);
             control.AudioReceiveOff();
+            Trace.Listeners.Remove(listener);
+            Assert.Contains("WaveAudio stop.", traced.ToString());
             int heard = chunks;
             Thread.Sleep(600);
             Assert.Equal(heard, chunks);
+
+            control.AudioReceiveOn();
+            control.CameraNumbers = new[] { 2 };
+            control.AudioReceiveOff();
+            Assert.Equal(new[] { 1 }, control.agent.Info.CameraInterfaceMap.Values);
 
             control.AudioNumber = 2;
             Assert.Throws<AudioException>(() => control.AudioReceiveOn());

@@ -18,7 +18,7 @@ namespace DevDwSpectrum.Tests
             Assert.Equal(new byte[] { 0, 0, 0, 254, 254, 254, 128, 128, 128, 75, 75, 75 }, gray);
 
             byte[] chroma = YUVToRGBConverter.Instance.ConvertYUV2RGB(new byte[] { 126, 126, 126, 126, 240, 128 }, 2, 2);
-            Assert.Equal(new byte[] { 255, 37, 128 }, chroma.Take(3).ToArray());
+            Assert.Equal(new byte[] { 128, 84, 255 }, chroma.Take(3).ToArray());
         }
 
         [Fact]

@@ -144,6 +144,11 @@ namespace SureView.Devices
         {
             Trace.WriteLine("WaveAudio play: " + length + " bytes.");
         }
+
+        public void Stop()
+        {
+            Trace.WriteLine("WaveAudio stop.");
+        }
     }
     #endregion
 }

@@ -31,16 +31,24 @@ namespace SureView.Media.Renderer
         }
 
         /// <summary>
-        /// Draws a 24-bit frame (rows of B, G, R bytes, as a 24bpp bitmap holds them) of one channel,
-        /// beside the last frames of the other channels of the layout.
+        /// Draws a 24-bit frame (rows of R, G, B bytes) of one channel, beside the last frames of the
+        /// other channels of the layout.
         /// </summary>
         public void Draw(byte[] rgb24, int width, int height, int channel, int[] channels)
         {
+            // A 24bpp bitmap holds B, G, R.
+            byte[] bgr24 = new byte[rgb24.Length];
+            for (int i = 0; i + 2 < rgb24.Length; i += 3)
+            {
+                bgr24[i] = rgb24[i + 2];
+                bgr24[i + 1] = rgb24[i + 1];
+                bgr24[i + 2] = rgb24[i];
+            }
             var frame = new Bitmap(width, height, PixelFormat.Format24bppRgb);
             BitmapData bits = frame.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
             for (int row = 0; row < height; row++)
             {
-                Marshal.Copy(rgb24, row * width * 3, bits.Scan0 + row * bits.Stride, width * 3);
+                Marshal.Copy(bgr24, row * width * 3, bits.Scan0 + row * bits.Stride, width * 3);
             }
             frame.UnlockBits(bits);
 

@@ -154,7 +154,7 @@ namespace DevDwSpectrum
 
     #endregion
 
-    #region Converter YUV PNRG
+    #region Converter YUV to RGB
     /// <summary>
     /// Encapsulates converting YUV420 to RGB24
     /// </summary>
@@ -249,18 +249,18 @@ namespace DevDwSpectrum
         {
             // Coefficients are fixed point scaled by 65536, and results are shifted right by 16
             // before clamping.
-            int n = 104597;
-            int n2 = 132201;
-            int n3 = 25675;
-            int n4 = 53279;
+            int crv = 104597;
+            int cbu = 132201;
+            int cgu = 25675;
+            int cgv = 53279;
 
             for (int i = 0; i < 256; i++)
             {
                 
-                crv_tab[i] = (i - 128)*n;
-                cbu_tab[i] = (i - 128)*n2;
-                cgu_tab[i] = (i - 128)*n3;
-                cgv_tab[i] = (i - 128)*n4;
+                crv_tab[i] = (i - 128)*crv;
+                cbu_tab[i] = (i - 128)*cbu;
+                cgu_tab[i] = (i - 128)*cgu;
+                cgv_tab[i] = (i - 128)*cgv;
                 // Luma is offset by 16 before scaling, so Y 16 becomes 0 and Y 235 about 255.
                 tab_76309[i] = 76309*(i - 16);
             }
@@ -268,15 +268,15 @@ namespace DevDwSpectrum
             for (int j = 0; j < 384; j++)
                 clp[j] = 0;
 
-            int n5 = 384;
+            int clpIndex = 384;
 
             for (int k = 0; k < 256; k++)
-                clp[n5++] = (byte)k;
+                clp[clpIndex++] = (byte)k;
 
             // 0x280 is 640, the first index after the identity range.
-            n5 = 0x280;
+            clpIndex = 0x280;
             for (int l = 0; l < 384; l++)
-                clp[n5++] = 0xff;
+                clp[clpIndex++] = 0xff;
         }
 
         /// <summary>
@@ -292,12 +292,12 @@ namespace DevDwSpectrum
             // width and height are taken as even.
             var data = new byte[width * height * 3];
 
-            int r, rl;
-            int g, gl;
-            int b, bl;
-            int rTmp;
-            int gTmp;
-            int bTmp;
+            int r, y1;
+            int g, y2;
+            int b, cbu;
+            int crv;
+            int cgu;
+            int cgv;
             int up;
             int vp;
             int i, j;
@@ -317,41 +317,41 @@ namespace DevDwSpectrum
                     vp = origData[v1ptr++];
                     // Each chroma pair covers a 2x2 block: two pixels on row j via y1ptr and two
                     // on row j+1 via y2ptr.
-                    rTmp = this.crv_tab[vp];
-                    gTmp = this.cgu_tab[up];
-                    bTmp = this.cgv_tab[vp];
-                    rl = this.cbu_tab[up];
-                    bl = tab_76309[origData[y1ptr++]];
+                    crv = this.crv_tab[vp];
+                    cgu = this.cgu_tab[up];
+                    cgv = this.cgv_tab[vp];
+                    cbu = this.cbu_tab[up];
+                    y1 = tab_76309[origData[y1ptr++]];
 
-                    r = bl + rTmp;  //bl + crv_tab[vp]
-                    g = bl - gTmp - bTmp;
-                    b = bl + rl;
+                    r = y1 + crv;
+                    g = y1 - cgu - cgv;
+                    b = y1 + cbu;
                     // The shifted value may be negative or above 255; the 384 offset keeps it
                     // inside the clamp table.
                     data[rgb1ptr++] = this.clp[384 + (r >> 16)];
                     data[rgb1ptr++] = this.clp[384 + (g >> 16)];
                     data[rgb1ptr++] = this.clp[384 + (b >> 16)];
                     
-                    gl = tab_76309[origData[y2ptr++]];
-                    r = gl + rTmp;
-                    g = gl - gTmp - bTmp;
-                    b = gl + rl;
+                    y2 = tab_76309[origData[y2ptr++]];
+                    r = y2 + crv;
+                    g = y2 - cgu - cgv;
+                    b = y2 + cbu;
                     data[rgb2ptr++] = this.clp[384 + (r >> 16)];
                     data[rgb2ptr++] = this.clp[384 + (g >> 16)];
                     data[rgb2ptr++] = this.clp[384 + (b >> 16)];
 
-                    bl = tab_76309[origData[y1ptr++]];
-                    r = bl + rTmp;
-                    g = bl - gTmp - bTmp;
-                    b = bl + rl;
+                    y1 = tab_76309[origData[y1ptr++]];
+                    r = y1 + crv;
+                    g = y1 - cgu - cgv;
+                    b = y1 + cbu;
                     data[rgb1ptr++] = this.clp[384 + (r >> 16)];
                     data[rgb1ptr++] = this.clp[384 + (g >> 16)];
                     data[rgb1ptr++] = this.clp[384 + (b >> 16)];
 
-                    gl = tab_76309[origData[y2ptr++]];
-                    r = gl + rTmp;
-                    g = gl - gTmp - bTmp;
-                    b = gl + rl;
+                    y2 = tab_76309[origData[y2ptr++]];
+                    r = y2 + crv;
+                    g = y2 - cgu - cgv;
+                    b = y2 + cbu;
                     data[rgb2ptr++] = this.clp[384 + (r >> 16)];
                     data[rgb2ptr++] = this.clp[384 + (g >> 16)];
                     data[rgb2ptr++] = this.clp[384 + (b >> 16)];

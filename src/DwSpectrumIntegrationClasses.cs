@@ -27,28 +27,28 @@ namespace DevDwSpectrum
             // the delegate in between, so concurrent subscribers are not lost.
             add
             {
-                BufferReadyEvent bufferReadyEvent = this.OnBufferReady;
-                BufferReadyEvent bufferReadyEvent2;
+                BufferReadyEvent current = this.OnBufferReady;
+                BufferReadyEvent expected;
                 do
                 {
-                    bufferReadyEvent2 = bufferReadyEvent;
-                    BufferReadyEvent value2 = (BufferReadyEvent)Delegate.Combine(bufferReadyEvent2, value);
-                    bufferReadyEvent = Interlocked.CompareExchange<BufferReadyEvent>(ref this.OnBufferReady, value2, bufferReadyEvent2);
+                    expected = current;
+                    BufferReadyEvent updated = (BufferReadyEvent)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange(ref this.OnBufferReady, updated, expected);
                 }
-                while (bufferReadyEvent != bufferReadyEvent2);
+                while (current != expected);
             }
             // Same compare-and-retry loop as add, for unsubscribe.
             remove
             {
-                BufferReadyEvent bufferReadyEvent = this.OnBufferReady;
-                BufferReadyEvent bufferReadyEvent2;
+                BufferReadyEvent current = this.OnBufferReady;
+                BufferReadyEvent expected;
                 do
                 {
-                    bufferReadyEvent2 = bufferReadyEvent;
-                    BufferReadyEvent value2 = (BufferReadyEvent)Delegate.Remove(bufferReadyEvent2, value);
-                    bufferReadyEvent = Interlocked.CompareExchange<BufferReadyEvent>(ref this.OnBufferReady, value2, bufferReadyEvent2);
+                    expected = current;
+                    BufferReadyEvent updated = (BufferReadyEvent)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange(ref this.OnBufferReady, updated, expected);
                 }
-                while (bufferReadyEvent != bufferReadyEvent2);
+                while (current != expected);
             }
         }
 
@@ -92,29 +92,29 @@ namespace DevDwSpectrum
                 this.Buffer.Write(data, 0, length);
                 // Below the threshold, data just accumulates with the stream position left at its
                 // end for the next Write.
-                if (this.Buffer.Length < (long)this.AmountRequired)
+                if (this.Buffer.Length < this.AmountRequired)
                 {
                     return;
                 }
                 // Emits whole chunks of AmountRequired bytes; with AmountRequired 320 and 1000
                 // bytes held, three chunks fire and 40 bytes remain. An AmountRequired of 0 or
                 // less never ends this loop.
-                long num = this.Buffer.Length;
+                long remaining = this.Buffer.Length;
                 this.Buffer.Seek(0L, SeekOrigin.Begin);
-                while (num >= (long)this.AmountRequired)
+                while (remaining >= this.AmountRequired)
                 {
                     // Each handler gets a fresh array, so a handler may keep it.
-                    byte[] data2 = new byte[this.AmountRequired];
-                    int num2 = this.Buffer.Read(data2, 0, data2.Length);
-                    num -= num2;
+                    byte[] chunk = new byte[this.AmountRequired];
+                    int read = this.Buffer.Read(chunk, 0, chunk.Length);
+                    remaining -= read;
                     // Handlers run synchronously on the writing thread inside the lock, so a slow
                     // handler delays further writes.
                     if (this.OnBufferReady != null)
                     {
-                        this.OnBufferReady(data2);
+                        this.OnBufferReady(chunk);
                     }
                 }
-                if (num == 0L)
+                if (remaining == 0L)
                 {
                     this.Buffer.Seek(0L, SeekOrigin.Begin);
                     this.Buffer.SetLength(0L);
@@ -123,13 +123,13 @@ namespace DevDwSpectrum
                 {
                     // The leftover tail is moved to the front so the next chunk starts at offset 0
                     // and the stream does not grow.
-                    byte[] array = new byte[num];
-                    this.Buffer.Read(array, 0, array.Length);
+                    byte[] tail = new byte[remaining];
+                    this.Buffer.Read(tail, 0, tail.Length);
                     this.Buffer.Seek(0L, SeekOrigin.Begin);
-                    this.Buffer.Write(array, 0, array.Length);
+                    this.Buffer.Write(tail, 0, tail.Length);
                     // Truncation drops the chunks already handed out; the position stays at the
                     // end, ready for the next append.
-                    this.Buffer.SetLength((long)array.Length);
+                    this.Buffer.SetLength(tail.Length);
                 }
             }
         }

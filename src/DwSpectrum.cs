@@ -470,7 +470,6 @@ namespace DevDwSpectrum
                 // indexes. For example, channel 3 becomes index 2.
                 Int32 index = channel - 1;
                 string id = agent.Info.addInterface(index);
-                CameraInfo ci = agent.Info.CameraList[index];
                 string parameter = agent.Parameter(index, GetResolution(), time);
 
                 // Open channel
@@ -520,8 +519,8 @@ namespace DevDwSpectrum
         public void CameraStartPlayback(DateTime start)
         {
             start = start.ToUniversalTime();
-            DateTime rDate = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            TimeSpan time = start - rDate;
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            TimeSpan time = start - epoch;
             // Whole seconds since the Unix epoch in UTC. For example, one hour past the epoch
             // gives 3600. A start exactly at the epoch gives 0, which CameraStart treats as live.
             Int32 second = (Int32)time.TotalSeconds;
@@ -782,13 +781,13 @@ namespace DevDwSpectrum
 
                 // 16 kHz, 16-bit mono PCM comes to 32000 bytes per second. A 2048-byte listen
                 // buffer therefore holds 64 ms, and 20 buffers hold about 1.28 s.
-                Int32 m_SampleRate = 16000;
-                Int16 m_BitsPerSample = 16;
+                Int32 sampleRate = 16000;
+                Int16 bitsPerSample = 16;
                 if (audioRx != null) audioRx.Stop();
                 audioRx = null;
                 if (WaveAudio.WaveOutDevices > 0)
                 {
-                    audioRx = new WaveAudio((Int32)(-1), new WaveFormat((Int16)1, (Int16)1, m_SampleRate, m_BitsPerSample), false);
+                    audioRx = new WaveAudio(-1, new WaveFormat(1, 1, sampleRate, bitsPerSample), false);
                 }
                 // In the proxy worker, audio is not played locally. It is passed on through
                 // AudioDataReceived instead.
@@ -930,8 +929,6 @@ namespace DevDwSpectrum
         private void response(string id, Int32 errorCode, string errorMessage)
         {
             if (!agent.Info.CameraInterfaceMap.ContainsKey(id)) return;
-            Int32 nChannel = agent.Info.CameraInterfaceMap[id];
-
             Trace.WriteLine("Error from Agent. error: " + errorCode + ", message: " + errorMessage);
         }
 

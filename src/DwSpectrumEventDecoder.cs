@@ -24,7 +24,7 @@ namespace DevDwSpectrum
             
             // The pattern matches the style attribute with its quotes already stripped by
             // fromBase64, so it only matches after that removal.
-            Match dateTimeMatch =  Regex.Match(decodedContent, @"<i style=margin: 0;padding: 0;font-family: &quot;Helvetica Neue&quot;, &quot;Helvetica&quot;, Helvetica, Arial, sans-serif>(?<detetime>.*?)<");
+            Match dateTimeMatch =  Regex.Match(decodedContent, @"<i style=margin: 0;padding: 0;font-family: &quot;Helvetica Neue&quot;, &quot;Helvetica&quot;, Helvetica, Arial, sans-serif>(?<datetime>.*?)<");
            
             // No date element in the body means the current time is used instead of throwing.
             if(!dateTimeMatch.Success)
@@ -66,7 +66,7 @@ namespace DevDwSpectrum
            Match typeMatch =  Regex.Match(smtpContent.ToUpper(), "SUBJECT: (?<type>.*)\r");
 
             if (!typeMatch.Success)
-                return -1;
+                return (int)EventTypes.UnknownEvent;
 
             string typeString = typeMatch.Groups["type"].Value;
 
@@ -97,7 +97,7 @@ namespace DevDwSpectrum
                 return (int)EventTypes.ArchiveBackupFinished;
 
             // Subjects with none of the keywords map to UnknownEvent.
-            return -1;
+            return (int)EventTypes.UnknownEvent;
         }
 
         public override int DecodeInput1(string smtpContent)
@@ -144,22 +144,21 @@ namespace DevDwSpectrum
             // "Content-Type: image/" makes IndexOf return -1 and Remove throw.
             int index = smtpContent.IndexOf(@"Content-Type: image/");
             // Cuts everything from the image part on, except the final character of the mail.
-            string fstString = smtpContent.Remove(index, smtpContent.Length - index - 1);
+            string textPart = smtpContent.Remove(index, smtpContent.Length - index - 1);
 
-            int index2 = fstString.IndexOf(@"Content-Transfer-Encoding: base64");
+            int encodingIndex = textPart.IndexOf(@"Content-Transfer-Encoding: base64");
             // 37 skips the 33-character header plus two CRLF pairs, reaching the start of the
             // base64 data.
-            string base64textNok = fstString.Remove(0, index2 + 37);
+            string base64WithBoundary = textPart.Remove(0, encodingIndex + 37);
 
             // Trims a fixed 39 characters of MIME boundary and line breaks from the end; this
             // length must match the mail layout or FromBase64String throws.
-            string base64text = base64textNok.Remove(base64textNok.Length - 38 - 1, 39);
+            string base64text = base64WithBoundary.Remove(base64WithBoundary.Length - 38 - 1, 39);
 
             var buffer = Convert.FromBase64String(base64text);
             string text = Encoding.UTF8.GetString(buffer);
             // All double quotes are removed so the regex patterns can be written without them.
-            string text2 = text.Replace("\"", "");
-            return text2;
+            return text.Replace("\"", "");
         }
     }
 }
